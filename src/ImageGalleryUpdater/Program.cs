@@ -163,7 +163,7 @@ namespace ImageGalleryUpdater
                 if (string.IsNullOrEmpty(ie))
                 {
                     Ping ping = new Ping();
-                    PingReply reply = ping.Send("114.114.114.114");
+                    PingReply reply = ping.Send(System.Configuration.ConfigurationManager.AppSettings["PingHost"] ?? "114.114.114.114");
                     if (reply.Status != IPStatus.Success)
                     {
                         return false;
