@@ -41,7 +41,7 @@ namespace FSLib.App.SimpleUpdater
         public event EventHandler<PackageDownloadProgressChangedEventArgs> DownloadProgressChanged;
 
         /// <summary>
-        /// 在后台线程检查并执行更新，立即返回
+        /// 在后台线程检查更新，立即返回
         /// </summary>
         public static void CheckUpdateSimple(string url)
         {
