@@ -108,8 +108,7 @@ namespace ImageGalleryUpdater.Tests
         {
             Setup("2.0.0.0", "p.zip", hold: true);
             var first = Start("ImageGalleryUpdater.exe", "ImageGalleryUpdater");
-            while (requests == 0)
-                Thread.Sleep(100);
+            SpinWait.SpinUntil(() => requests > 0, 30000);
             Run();
             first.Kill();
             Assert.Equal(1, requests);
