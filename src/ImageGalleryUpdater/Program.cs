@@ -13,7 +13,7 @@ namespace ImageGalleryUpdater
         /// <summary>
         /// 自动更新的url
         /// </summary>
-        static string updateUrl = "http://update.example:8585/Updates/ImageGallery/update.xml";
+        static string updateUrl = "https://update.example:8585/Updates/ImageGallery/update.xml";
 
         static bool startedUpdate = false;
         /// <summary>
