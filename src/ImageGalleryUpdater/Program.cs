@@ -45,8 +45,8 @@ namespace ImageGalleryUpdater
                     {
                         if (node.SelectSingleNode("@key") != null)
                         {
-                            string value = node.SelectSingleNode("@key").Value;
-                            if (value == "UpdateUrl")
+                            string key = node.SelectSingleNode("@key").Value;
+                            if (key == "UpdateUrl")
                             {
                                 updateUrl = node.SelectSingleNode("@value").Value;
                                 break;
@@ -143,9 +143,9 @@ namespace ImageGalleryUpdater
             string IEProxy = "";
             try
             {
-                RegistryKey mreg = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
-                if (mreg.GetValue("ProxyEnable").ToString() != "0")
-                    IEProxy = mreg.GetValue("ProxyServer").ToString();
+                RegistryKey internetSettings = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
+                if (internetSettings.GetValue("ProxyEnable").ToString() != "0")
+                    IEProxy = internetSettings.GetValue("ProxyServer").ToString();
             }
             catch { }
             return IEProxy;
