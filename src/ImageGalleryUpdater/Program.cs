@@ -94,8 +94,7 @@ namespace ImageGalleryUpdater
                         //尝试结束在运行的进程，不结束的话更新程序启动不了
                         try
                         {
-                            Process[] allProcess = Process.GetProcesses();
-                            foreach (Process tempProcess in allProcess)
+                            foreach (Process tempProcess in Process.GetProcesses())
                             {
                                 if (tempProcess.ProcessName.ToLower() == "dwggrilltool")
                                 {
@@ -159,8 +158,7 @@ namespace ImageGalleryUpdater
         {
             try
             {
-                string ie = GetIEProxy();
-                if (string.IsNullOrEmpty(ie))
+                if (string.IsNullOrEmpty(GetIEProxy()))
                 {
                     Ping ping = new Ping();
                     PingReply reply = ping.Send(System.Configuration.ConfigurationManager.AppSettings["PingHost"] ?? "114.114.114.114");
